@@ -1,0 +1,37 @@
+using EnvDTE;
+
+namespace TaskCanvas
+{
+  internal class DocumentText
+  {
+    private string[] lines;
+
+    public DocumentText(Document document)
+    {
+      var doc = document.Object("TextDocument") as TextDocument;
+      if (doc != null)
+      {
+        // The text is split on '\r' only, so each line after the first keeps a leading '\n' when
+        // the document uses CRLF.
+        this.lines = doc.StartPoint.CreateEditPoint().GetLines(1, doc.EndPoint.Line + 1).Split(new char[] { '\r' });
+      }
+      else
+      {
+        this.lines = new string[0];
+      }
+    }
+
+    /// <summary>
+    /// i is 1-based; 0 underflows to uint.MaxValue and throws.
+    /// </summary>
+    public string GetLine(uint i)
+    {
+      return lines[i-1];
+    }
+
+    public uint LinesCount()
+    {
+      return (uint)lines.Length;
+    }
+  }
+}
