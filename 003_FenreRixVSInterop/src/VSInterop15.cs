@@ -53,7 +53,7 @@ namespace FenreRix.VSInterop
 
         public IntPtr WindowHWnd(object window)
         {
-            return new IntPtr(((Window)window).HWnd);
+            return ((Window)window).HWnd;
         }
 
         #region Events

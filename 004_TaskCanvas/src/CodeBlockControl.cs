@@ -4,15 +4,6 @@ using System.Windows.Media;
 
 namespace TaskCanvas
 {
-	/// <summary>
-	/// What ProportionalCanvasPanel needs from a tile to size it.
-	/// </summary>
-	public interface IProportionalCodeBlock
-	{
-		double GetContentHeight();
-		WindowState GetState();
-	}
-
 	public class CodeBlockControl : DockPanel, IProportionalCodeBlock
 	{
 		public delegate void EventHandler();

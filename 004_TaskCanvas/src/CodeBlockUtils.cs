@@ -1,5 +1,3 @@
-using FenreRix.VSInterop.Documents;
-
 namespace TaskCanvas
 {
     class CodeBlockUtils

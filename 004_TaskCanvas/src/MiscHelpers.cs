@@ -16,6 +16,8 @@ using System.Windows.Interop;
 using EnvDTE;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.ComponentModelHost;
+using Window = System.Windows.Window;
+using Process = System.Diagnostics.Process;
 
 namespace TaskCanvas
 {

@@ -18,4 +18,14 @@ namespace TaskCanvas
             [In] string pszTo,
             [In] FileAttributes dwAttrTo);
         }
+
+    internal static class NativeWindowInterop
+    {
+        /// <summary>
+        /// Whether the window is maximized.
+        /// </summary>
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool IsZoomed(System.IntPtr hWnd);
+    }
 }

@@ -24,6 +24,7 @@ using EnvDTE80;
 using System.Windows;
 using Microsoft.VisualStudio.Editor.Internal;
 using System.Windows.Threading;
+using Thread = System.Threading.Thread;
 
 #pragma warning disable CS0612 // ignore deprecation warning
 #pragma warning disable CS0618

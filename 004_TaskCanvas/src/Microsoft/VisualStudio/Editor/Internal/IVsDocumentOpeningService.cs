@@ -25,4 +25,12 @@ namespace Microsoft.VisualStudio.Editor.Internal
     TextManager::IVsTextLines CreateLockAndLoadBuffer(IVsRunningDocumentTable rdt, IVsEditorAdaptersFactoryService editorAdaptersFactory, OLE::IServiceProvider serviceProvider, IVsDocumentOpeningExtensionMap extensionMap, string fileName, bool promptForEncoding, out uint cookie);
     IVsDocumentOpeningExtensionMap CreateRegistryBasedExtensionMap(string registryKey);
   }
+
+  /// <summary>
+  /// Visual Studio's own extension map, only handed between the service's methods; its GUID is
+  /// not known here, so DocumentOpeningService falls back to reflection on a mismatch.
+  /// </summary>
+  public interface IVsDocumentOpeningExtensionMap
+  {
+  }
 }
