@@ -269,7 +269,7 @@ namespace TaskCanvas
 
         private void SaveTabs()
         {
-            model.SetTabs(vsDoc.GetOpenTabs("Task Canvas"), null);
+            model.SetTabs(vsDoc.GetOpenTabs(TaskCanvasCodeWindow.Title), null);
         }
 
         private void UpdateBlockPositions()
@@ -771,8 +771,9 @@ namespace TaskCanvas
 
             try
             {
-                // Without a ready solution, only the global settings are written.
-                if (solution.IsSolutionReady())
+                // The task file is written only while the canvas is loaded in a ready solution; the
+                // global settings are written always.
+                if (taskCanvasCodeWindow != null && solution.IsSolutionReady())
                     Storage.Save(solution, model, GetGlobalSettings().outsideTaskStore);
                 Storage.SaveGlobalSettings(model);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
@@ -11,12 +12,19 @@ namespace TaskCanvas
     /// <summary>
     /// The document window that shows the whole canvas. EditorFactory hands it to Visual Studio as
     /// both document view and document data of a temporary file; as document data it is never dirty
-    /// and never saved or reloaded. It hands itself to the controller when it is created.
+    /// and never saved or reloaded. It hands itself to the controller when it is created, and null
+    /// when its pane closes. It holds the canvas in a Border of its own, so a closed pane lets go
+    /// of it.
     /// </summary>
     public sealed class TaskCanvasCodeWindow : WindowPane, IVsPersistDocData, IVsWindowFrameNotify3
     {
         public delegate void EventHandler();
         public event EventHandler BeforeCloseByUser;
+
+        /// <summary>
+        /// The tab caption; Controller.SaveTabs leaves out the tab with this title.
+        /// </summary>
+        public const string Title = "Task Canvas";
 
         private IVsWindowFrame frame;
         private IOleServiceProvider frameServiceProvider;
@@ -25,15 +33,17 @@ namespace TaskCanvas
         private object ownDocCookie;
         private object ownProjectContext;
         private bool closing;
+        private readonly Border holder = new Border();
 
         public TaskCanvasCodeWindow()
         {
+            Content = holder;
             TaskCanvasPackage.SetTaskCanvasCodeWindow(this);
         }
 
         public void SetContent(object content)
         {
-            Content = content;
+            holder.Child = (UIElement)content;
         }
 
         public void InitFrame(IVsWindowFrame frame_, WindowPosition floatingCanvasPosition, string path_)
@@ -47,6 +57,7 @@ namespace TaskCanvas
             frame.GetProperty((int)__VSFPROPID.VSFPROPID_SPProjContext, out ownProjectContext);
             // The frame reports its closing through IVsWindowFrameNotify3 on its view helper.
             frame.SetProperty((int)__VSFPROPID.VSFPROPID_ViewHelper, this);
+            frame.SetProperty((int)__VSFPROPID.VSFPROPID_OwnerCaption, Title);
 
             if (IsFloating() && floatingCanvasPosition != null)
             {
@@ -112,11 +123,13 @@ namespace TaskCanvas
         }
 
         /// <summary>
-        /// Releases the canvas when the pane closes, so the next canvas window can take it.
+        /// Releases the canvas when the pane closes, so the next canvas window can take it, and
+        /// lets the controller forget this window.
         /// </summary>
         protected override void OnClose()
         {
-            Content = null;
+            holder.Child = null;
+            TaskCanvasPackage.SetTaskCanvasCodeWindow(null);
             base.OnClose();
         }
 
@@ -128,6 +141,8 @@ namespace TaskCanvas
             frame.SetProperty((int)__VSFPROPID.VSFPROPID_DocCookie, docCookie);
             frame.SetProperty((int)__VSFPROPID.VSFPROPID_pszMkDocument, documentPath);
             frame.SetProperty((int)__VSFPROPID.VSFPROPID_SPProjContext, projectContext);
+            // A new document may rename the tab; it keeps the canvas's title.
+            frame.SetProperty((int)__VSFPROPID.VSFPROPID_OwnerCaption, Title);
         }
 
         private bool IsFloating()
