@@ -211,8 +211,8 @@ namespace TaskCanvas
         DisableOption("EditingState/IndentationCharacterMargin");
         DisableOption("EditingState/InsertModeMargin");
 
-        // The bottom margin is hidden later, on a background invoke, presumably once the host's
-        // visual tree has been built.
+        // The bottom margin is hidden later, on a background invoke; a host that is not laid out
+        // yet, as when the canvas is not the visible tab, has it hidden once it has loaded.
         VSServices.BackgroundInvoke(() =>
         {
           VS2019HostControl.HideBottomMargin(textViewHost.HostControl);

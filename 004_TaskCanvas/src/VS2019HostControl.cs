@@ -22,9 +22,23 @@ namespace TaskCanvas
 
         /// <summary>
         /// Collapses the bottom margin area (zoom, file health, line and column), so only text shows.
+        /// A host that is not laid out yet has no margins, so it is done once the host has loaded.
         /// </summary>
         public static void HideBottomMargin(UIElement hostControl)
         {
+            if (hostControl is FrameworkElement host && !host.IsLoaded)
+            {
+                RoutedEventHandler onLoaded = null;
+                onLoaded = (sender, e) =>
+                {
+                    host.Loaded -= onLoaded;
+                    // Queued, like the first try, behind the editor's own work on Loaded.
+                    VSServices.BackgroundInvoke(() => HideBottomMargin(host));
+                };
+                host.Loaded += onLoaded;
+                return;
+            }
+
             var bottom = FindMargin(hostControl, PredefinedMarginNames.Bottom);
             if (bottom != null)
                 bottom.VisualElement.Visibility = Visibility.Collapsed;
