@@ -713,6 +713,8 @@ namespace TaskCanvas
                 // The hierarchy is passed to the selection service as a COM interface pointer.
                 var hierarchyPtr = Marshal.GetComInterfaceForObject(hier, typeof(IVsHierarchy));
                 taskCanvasCodeWindow.GetTrackSelectionService().OnSelectChangeEx(hierarchyPtr, itemId, null, IntPtr.Zero);
+                // GetComInterfaceForObject added a reference, which is released here.
+                Marshal.Release(hierarchyPtr);
             }
         }
 
@@ -777,9 +779,9 @@ namespace TaskCanvas
                     Storage.Save(solution, model, GetGlobalSettings().outsideTaskStore);
                 Storage.SaveGlobalSettings(model);
             }
-            catch (ApplicationException)
+            catch (ApplicationException e)
             {
-                // ignore
+                MessageBox.Show(e.ToString(), "[Task Canvas] Save", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1339,14 +1341,16 @@ namespace TaskCanvas
             {
                 solutionClosed = false;
                 await gitExt.SwitchToBranchAsync(t.GetBranch());
-                // If the checkout closed the solution, OnBeforeCloseSolution has already torn the
-                // canvas down, so the task is not loaded.
-                if (!solutionClosed)
-                    FinishTaskSelection();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // A failed checkout is shown, and the task is then loaded in the current branch.
+                MessageBox.Show(e.ToString(), "[Task Canvas] Switch branch", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+            // If the checkout closed the solution, OnBeforeCloseSolution has already torn the
+            // canvas down, so the task is not loaded.
+            if (!solutionClosed)
+                FinishTaskSelection();
         }
 
         private void SaveBranch()

@@ -11,9 +11,8 @@ namespace TaskCanvas
       var doc = document.Object("TextDocument") as TextDocument;
       if (doc != null)
       {
-        // The text is split on '\r' only, so each line after the first keeps a leading '\n' when
-        // the document uses CRLF.
-        this.lines = doc.StartPoint.CreateEditPoint().GetLines(1, doc.EndPoint.Line + 1).Split(new char[] { '\r' });
+        // The text is split at CRLF, CR or LF, so no line keeps a part of its line break.
+        this.lines = doc.StartPoint.CreateEditPoint().GetLines(1, doc.EndPoint.Line + 1).Split(new string[] { "\r\n", "\r", "\n" }, System.StringSplitOptions.None);
       }
       else
       {

@@ -49,13 +49,14 @@ namespace TaskCanvas
             try
             {
                 // Stopping first is what makes the timer one-shot; any exception thrown by a Tick
-                // handler is swallowed here.
+                // handler is shown here.
                 Stop();
                 if (Tick != null)
                     Tick();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                ExceptionHandler.UnhandledException(e);
             }
         }
     }

@@ -1,7 +1,7 @@
 /*
  * Converts the model's tasks and selection to and from a plain object holding a task list and an
  * index. FromSerializable hands the model a fresh copy of the list, then selects the task at the
- * stored index.
+ * stored index, or the first task when the index is -1.
  */
 using System.Collections.Generic;
 
@@ -27,7 +27,7 @@ namespace TaskCanvas
             List<Task> list = new List<Task>();
             list.AddRange(tasks.tasks);
             model.SetTasks(list);
-            model.SelectTask(tasks.tasks[tasks.selectedTask]);
+            model.SelectTask(tasks.selectedTask >= 0 && tasks.selectedTask < list.Count ? list[tasks.selectedTask] : model.GetTasks()[0]);
         }     
     }
 }

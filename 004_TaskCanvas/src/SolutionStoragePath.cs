@@ -86,7 +86,8 @@ namespace TaskCanvas
 			{
 				// A missing key makes OpenSubKey return null, and the resulting exception is
 				// swallowed. Any registry failure therefore falls through to the next location.
-				return Registry.CurrentUser.OpenSubKey("Software\\Jordan Example\\Tabs Studio").GetValue("SolutionSettingsDir") as string;
+				using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Jordan Example\\Tabs Studio"))
+					return key.GetValue("SolutionSettingsDir") as string;
 			}
 			catch (Exception) { }
 

@@ -5,12 +5,13 @@ namespace TaskCanvas
 {
     /// <summary>
     /// Public fields and the parameterless constructor exist for XmlSerializer; that constructor
-    /// leaves lists null, so loaded or imported tasks may have null blocks or tabs.
+    /// leaves tabs null, so a task may have null tabs.
     /// </summary>
     public class Task
     {
         public Task()
         {
+            blocks = new List<ICodeBlock>();
         }
 
         public Task(string name_)

@@ -29,7 +29,7 @@ namespace TaskCanvas
         /// Relocates the first line by its hash, shifts the last line by the same distance, then
         /// relocates it by its own hash. Example: first 10 and last 20, with the first line now
         /// found at 13, so d is 3 and last starts at 23. If the last hash is then found at 8, that
-        /// is before 13, so last falls back to 23.
+        /// is before 13, so last falls back to 23, or to the snapshot's last line if 23 is past it.
         /// </summary>
         public static SelectionSpan GetAdjustedLinesSpan(ITextSnapshot ts, ICodeBlock b)
         {
@@ -45,7 +45,7 @@ namespace TaskCanvas
             if (b.lastHash != null)
             {
                 last = AdjustLine(ts, last, b.lastHash);
-                if (last < first) last = b.last + d;
+                if (last < first) last = Math.Min(b.last + d, ts.LineCount - 1);
             }
             return GetLinesSpan(ts.GetLineFromLineNumber(first), ts.GetLineFromLineNumber(last));
         }

@@ -302,12 +302,17 @@ namespace TaskCanvas
                 throw new ApplicationException("Can't open " + path + ".");
             }
             // The caret is placed in the active document, which is assumed to be the one just
-            // opened.
+            // opened. A saved column past the end of the line, as after a line fallback, places
+            // it at the line's end.
             if (position != null && vs.GetDTE().ActiveDocument != null)
             {
                 TextSelection sel = vs.GetDTE().ActiveDocument.Selection as TextSelection;
                 if (sel != null)
-                    sel.MoveToLineAndOffset((int)AdjustLine(vs.GetDTE().ActiveDocument, position), (int)position.column, false);
+                {
+                    int line = (int)AdjustLine(vs.GetDTE().ActiveDocument, position);
+                    sel.MoveToLineAndOffset(line, 1, false);
+                    sel.MoveToLineAndOffset(line, Math.Min((int)position.column, sel.ActivePoint.LineLength + 1), false);
+                }
             }
         }
 

@@ -282,22 +282,23 @@ namespace TaskCanvas
         /// </summary>
         public void SilentSaveDocument(string file)
         {
-            // RDT_NoLock looks the document up without adding a lock. It throws if the document is
-            // not in the running document table.
+            // RDT_NoLock looks the document up without adding a lock. A document that is not in
+            // the running document table gives no data, and nothing is saved.
             ErrorHandler.ThrowOnFailure(GetRDT().FindAndLockDocument((uint)_VSRDTFLAGS.RDT_NoLock,
                 file,
                 out IVsHierarchy h,
                 out uint itemId,
                 out IntPtr ptr,
                 out uint cookie));
+            if (ptr == IntPtr.Zero)
+                return;
 
             // Get IVsPersistDocData interface to save its data.
             try
             {
                 IVsPersistDocData doc = (IVsPersistDocData)Marshal.GetObjectForIUnknown(ptr);
-                // VSSAVE_SaveCopyAs writes the data without changing the document's own save
-                // state.
-                ErrorHandler.ThrowOnFailure(doc.SaveDocData(VSSAVEFLAGS.VSSAVE_SaveCopyAs, out string _, out int _));
+                // VSSAVE_SilentSave writes the document to its own file without prompting.
+                ErrorHandler.ThrowOnFailure(doc.SaveDocData(VSSAVEFLAGS.VSSAVE_SilentSave, out string _, out int _));
             }
             finally
             {
