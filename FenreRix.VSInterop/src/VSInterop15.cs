@@ -39,7 +39,7 @@ namespace FenreRix.VSInterop
             windowEvents.WindowActivated += OnWindowActivated;
             windowEvents.WindowClosing += OnWindowClosing;
 
-            commandEvents = events.CommandEvents as CommandEvents;
+            commandEvents = events.CommandEvents;
             commandEvents.AfterExecute += OnCommandAfterExecute;
         }
 

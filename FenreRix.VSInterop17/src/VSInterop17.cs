@@ -57,17 +57,17 @@ namespace FenreRix.VSInterop
 
         private void OnDocumentOpened(EnvDTE.Document Document)
         {
-            DocumentOpened?.Invoke(Document as object);
+            DocumentOpened?.Invoke(Document);
         }
 
         private void OnDocumentClosing(EnvDTE.Document Document)
         {
-            DocumentClosing?.Invoke(Document as object);
+            DocumentClosing?.Invoke(Document);
         }
 
         private void OnDocumentSaved(EnvDTE.Document Document)
         {
-            DocumentSaved?.Invoke(Document as object);
+            DocumentSaved?.Invoke(Document);
         }
 
         private void OnLineChanged(EnvDTE.TextPoint StartPoint, EnvDTE.TextPoint EndPoint, int Hint)
@@ -77,12 +77,12 @@ namespace FenreRix.VSInterop
 
         private void OnWindowActivated(EnvDTE.Window wgot, EnvDTE.Window wlost)
         {
-            WindowActivated?.Invoke(wgot as object, wlost as object);
+            WindowActivated?.Invoke(wgot, wlost);
         }
 
         private void OnWindowClosing(EnvDTE.Window w)
         {
-            WindowClosing?.Invoke(w as object);
+            WindowClosing?.Invoke(w);
         }
 
         private void OnCommandAfterExecute(string Guid, int ID, object CustomIn, object CustomOut)

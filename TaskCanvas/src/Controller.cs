@@ -1122,9 +1122,7 @@ namespace TaskCanvas
 
         private void InitCreatedEditor(ProjectionEditor editor, ICodeBlock b)
         {
-            // Captures the editor in its own local for the focus handler lambda.
-            ProjectionEditor forLambda = editor;
-            editor.GetWpfTextView().GotAggregateFocus += (object sender, EventArgs i) => OnEditorGotFocus(forLambda);
+            editor.GetWpfTextView().GotAggregateFocus += (object sender, EventArgs i) => OnEditorGotFocus(editor);
             // The third argument is the negation of UseProjection.
             TextSnapshotUtils.SetCaretAndViewport(editor, b.position, !b.UseProjection());
         }

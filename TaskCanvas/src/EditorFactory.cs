@@ -44,7 +44,7 @@ namespace TaskCanvas
     public int SetSite(Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp)
     {
       vsServiceProvider = new ServiceProvider(psp);
-      return (int)VSConstants.S_OK;
+      return VSConstants.S_OK;
     }
 
     public object GetService(Type serviceType)

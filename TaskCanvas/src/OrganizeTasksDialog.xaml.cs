@@ -133,9 +133,9 @@ namespace TaskCanvas
         {
             ListItem item = listView1.SelectedItem as ListItem;
             renameButton.IsEnabled = item != null;
-            // Casting both sides to object compares references, so only the very task passed in as
-            // selected is protected from deletion.
-            deleteButton.IsEnabled = item != null && (object)item.task != (object)selectedModelTask;
+            // Tasks compare by reference, so only the very task passed in as selected is protected
+            // from deletion.
+            deleteButton.IsEnabled = item != null && item.task != selectedModelTask;
         }
 
         private void OnDragDrop(int sourceIndex, int targetIndex)
