@@ -732,8 +732,8 @@ namespace TaskCanvas
 
             taskCanvasCodeWindow.GetTrackSelectionService().OnElementValueChange((uint)VSConstants.VSSELELEMID.SEID_UserContext, 0, null);
             taskCanvasCodeWindow.GetTrackSelectionService().OnElementValueChange((uint)VSConstants.VSSELELEMID.SEID_UndoManager, 0, null);
-            // A null hierarchy with item id -1 clears the selection.
-            taskCanvasCodeWindow.GetTrackSelectionService().OnSelectChangeEx(IntPtr.Zero, unchecked((uint)-1), null, IntPtr.Zero);
+            // A null hierarchy with the nil item id clears the selection.
+            taskCanvasCodeWindow.GetTrackSelectionService().OnSelectChangeEx(IntPtr.Zero, VSConstants.VSITEMID_NIL, null, IntPtr.Zero);
         }
 
         private void OnEditorGotFocus(ProjectionEditor newEditor)
@@ -975,11 +975,7 @@ namespace TaskCanvas
 
         private int CommentLines(EnvDTE.CodeFunction f)
         {
-            const string csharp = "{B5E9BD34-6D3E-4B5D-925E-8A43B79820B4}";
-            const string visualBasic = "{B5E9BD33-6D3E-4B5D-925E-8A43B79820B4}";
-            const string fsharp = "{B5E9BD32-6D3E-4B5D-925E-8A43B79820B4}";
-
-            if (f.Language == csharp)
+            if (f.Language == CodeModelLanguageConstants.vsCMLanguageCSharp)
             {
                 // For C#, a doc comment of three lines holds two newlines and adds one line less
                 // than its newline count.
@@ -987,15 +983,15 @@ namespace TaskCanvas
                 int doc = (f.DocComment == null || f.DocComment.Length == 0) ? 0 : NewLines(f.DocComment) - 1;
                 return comment + doc;
             }
-            else if (f.Language == visualBasic)
+            else if (f.Language == CodeModelLanguageConstants.vsCMLanguageVB)
             {
-                // For Visual Basic and F#, one line is added to the newline count, so a one-line
+                // For Visual Basic and C++, one line is added to the newline count, so a one-line
                 // comment with no newline still counts as one line.
                 int comment = (f.Comment == null || f.Comment.Length == 0) ? 0 : NewLines(f.Comment) + 1;
                 int doc = (f.DocComment == null || f.DocComment.Length == 0) ? 0 : NewLines(f.DocComment) + 1;
                 return comment + doc;
             }
-            else if (f.Language == fsharp)
+            else if (f.Language == CodeModelLanguageConstants.vsCMLanguageVC)
             {
                 return (f.Comment == null || f.Comment.Length == 0) ? 0 : NewLines(f.Comment) + 1;
             }

@@ -23,7 +23,7 @@ namespace TaskCanvas
     /// The fixed Guid gives this page type a stable COM identity; changing it makes the page a
     /// different type to COM.
     /// </summary>
-    [Guid("E16BD1DD-16A6-4035-81D4-DA999FD4E7B5")]
+    [Guid(GuidList.guidPageGeneralString)]
     class OptionsPageGeneral : DialogPage
     {
         /// <summary>

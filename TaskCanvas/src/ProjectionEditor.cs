@@ -83,7 +83,7 @@ namespace TaskCanvas
     public IOleUndoManager GetUndoManager()
     {
       // A nonzero HRESULT means no undo manager is available, and that is reported as null.
-      if (textLines.GetUndoManager(out var undoManager) == 0)
+      if (textLines.GetUndoManager(out var undoManager) == VSConstants.S_OK)
       {
         return undoManager;
       }
@@ -122,7 +122,7 @@ namespace TaskCanvas
 
     public Guid GetLanguageServiceID()
     {
-      if (textLines.GetLanguageServiceID(out var ls) == 0)
+      if (textLines.GetLanguageServiceID(out var ls) == VSConstants.S_OK)
       {
         return ls;
       }
@@ -255,12 +255,9 @@ namespace TaskCanvas
 
     private static void DisableSplitterAndDiff(IVsCodeWindow codeWindow)
     {
-      // An extra behavior flag is ORed in with the two named flags.
-      var wrapperLines = 0x4u;
-
       var IVsCodeWindowWithoutBars = (IVsCodeWindowEx)codeWindow;
       var pInitView = new INITVIEW[1];
-      IVsCodeWindowWithoutBars.Initialize((uint)(_codewindowbehaviorflags.CWB_DISABLEDROPDOWNBAR | _codewindowbehaviorflags.CWB_DISABLESPLITTER) | wrapperLines, 0, "", "", 0, pInitView);
+      IVsCodeWindowWithoutBars.Initialize((uint)(_codewindowbehaviorflags.CWB_DISABLEDROPDOWNBAR | _codewindowbehaviorflags.CWB_DISABLESPLITTER) | (uint)_codewindowbehaviorflags2.CWB_DISABLEDIFF, 0, "", "", 0, pInitView);
     }
 
     private void UnlockDocumentView()

@@ -56,9 +56,8 @@ namespace TaskCanvas
         public bool IsFolderOpen()
         {
             object isFolderOpen;
-            const int propIdIsOpenFolder = -8044;
 
-            vsSolution.GetProperty(propIdIsOpenFolder, out isFolderOpen);
+            vsSolution.GetProperty((int)__VSPROPID7.VSPROPID_IsInOpenFolderMode, out isFolderOpen);
             return (bool)isFolderOpen;
         }
 

@@ -1,3 +1,4 @@
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using System;
 
@@ -31,7 +32,7 @@ namespace TaskCanvas
         public int OnAfterCloseSolution(object pUnkReserved)
         {
             // Exceptions are reported through ExceptionHandler instead of being thrown, and the
-            // method still returns 0 (S_OK).
+            // method still returns S_OK.
             try
             {
                 AfterCloseSolution?.Invoke();
@@ -40,7 +41,7 @@ namespace TaskCanvas
             {
                 ExceptionHandler.UnhandledException(e);
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterLoadProject(IVsHierarchy pStubHierarchy, IVsHierarchy pRealHierarchy)
@@ -55,16 +56,16 @@ namespace TaskCanvas
                 ExceptionHandler.UnhandledException(e);
             }
 
-            return 0;
+            return VSConstants.S_OK;
         }
 
         /// <summary>
-        /// Returns 0 (S_OK) without raising anything; project opens are observed only through
+        /// Returns S_OK without raising anything; project opens are observed only through
         /// OnAfterLoadProject.
         /// </summary>
         public int OnAfterOpenProject(IVsHierarchy pHierarchy, int fAdded)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterOpenSolution(object pUnkReserved, int fNewSolution)
@@ -77,12 +78,12 @@ namespace TaskCanvas
             {
                 ExceptionHandler.UnhandledException(e);
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeCloseProject(IVsHierarchy pHierarchy, int fRemoved)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeCloseSolution(object pUnkReserved)
@@ -95,7 +96,7 @@ namespace TaskCanvas
             {
                 ExceptionHandler.UnhandledException(e);
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeUnloadProject(IVsHierarchy pRealHierarchy, IVsHierarchy pStubHierarchy)
@@ -110,7 +111,7 @@ namespace TaskCanvas
             {
                 ExceptionHandler.UnhandledException(e);
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         /// <summary>
@@ -118,17 +119,17 @@ namespace TaskCanvas
         /// </summary>
         public int OnQueryCloseProject(IVsHierarchy pHierarchy, int fRemoving, ref int pfCancel)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnQueryCloseSolution(object pUnkReserved, ref int pfCancel)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnQueryUnloadProject(IVsHierarchy pRealHierarchy, ref int pfCancel)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterBackgroundSolutionLoadComplete()
@@ -141,34 +142,34 @@ namespace TaskCanvas
             {
                 ExceptionHandler.UnhandledException(e);
             }
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterLoadProjectBatch(bool fIsBackgroundIdleBatch)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeBackgroundSolutionLoadBegins()
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeLoadProjectBatch(bool fIsBackgroundIdleBatch)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeOpenSolution(string pszSolutionFilename)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnQueryBackgroundLoadProjectBatch(out bool pfShouldDelayLoadToNextIdle)
         {
             // Never asks the shell to postpone background project loads.
             pfShouldDelayLoadToNextIdle = false;
-            return 0;
+            return VSConstants.S_OK;
         }
 
         /// <summary>

@@ -23,14 +23,14 @@ using Task = System.Threading.Tasks.Task;
 namespace TaskCanvas
 {
     /// This is the class that implements the package exposed by this assembly
-    [Guid("15cc10f7-d80c-47d4-beae-e95e9a44ebc5")]
+    [Guid(GuidList.PackageGuidString)]
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [ProvideOptionPage(typeof(OptionsPageGeneral), "Task Canvas", "General", 0, 0, false)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
-    [ProvideAutoLoad("{ADFC4E64-0397-11D1-9F4E-00A0C911004F}", PackageAutoLoadFlags.BackgroundLoad)]
-    [ProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}", PackageAutoLoadFlags.BackgroundLoad)]
-    [ProvideEditorExtension(typeof(EditorFactory), ".TaskCanvasWndDoc", 50, ProjectGuid = "{A2FE74E1-B743-11d0-AE1A-00A0C90FFFC3}", TemplateDir = "Templates", NameResourceID = 105, DefaultName = "TaskCanvasWndDocEditor\"\r\n\"DeferUntilIntellisenseIsReady\"=dword:00000000\r\n\"xxx\"=\"xxx")] // Add a value in the registry for the Editor Factory, such that the operating system will map .TaskCanvasWndDoc files to our editor. Use default value.
-    [ProvideEditorLogicalView(typeof(EditorFactory), "{7651A703-06E5-11D1-8EBD-00A0C90F26EA}" /* LOGVIEWID_Designer */ )]
+    [ProvideAutoLoad(UIContextGuids80.NoSolution, PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideAutoLoad(UIContextGuids80.SolutionExists, PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideEditorExtension(typeof(EditorFactory), EditorFactory.Extension, 50, ProjectGuid = VSConstants.CLSID.MiscellaneousFilesProject_string, TemplateDir = "Templates", NameResourceID = 105, DefaultName = "TaskCanvasWndDocEditor\"\r\n\"DeferUntilIntellisenseIsReady\"=dword:00000000\r\n\"xxx\"=\"xxx")] // Add a value in the registry for the Editor Factory, such that the operating system will map .TaskCanvasWndDoc files to our editor. Use default value.
+    [ProvideEditorLogicalView(typeof(EditorFactory), LogicalViewID.TextView)]
     public sealed class TaskCanvasPackage : AsyncPackage
     {
         /// <summary>

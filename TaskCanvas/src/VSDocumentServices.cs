@@ -398,7 +398,7 @@ namespace TaskCanvas
                 // user cancels a save prompt, stops the loop, so later tabs stay open.
                 if (frame != thisWindow)
                 {
-                    int hresult = frame.CloseFrame(66560u);
+                    int hresult = frame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_PromptSave);
                     if (hresult != VSConstants.S_OK)
                         break;
                 }

@@ -81,8 +81,7 @@ namespace TaskCanvas.VS
 
             li.QuadPart = 0;
 
-            // Origin 0 means seek from the beginning of the stream.
-            stream.Seek(li, 0, uLargeInteger);
+            stream.Seek(li, (uint)STREAM_SEEK.STREAM_SEEK_SET, uLargeInteger);
         }
     }
 }
