@@ -1123,7 +1123,7 @@ namespace TaskCanvas
             TextSnapshotUtils.SetCaretAndViewport(editor, b.position, !b.UseProjection());
         }
 
-        private void OnWindowActivated(object GotFocus, object LostFocus)
+        private void OnWindowActivated(object gotFocus, object lostFocus)
         {
             // Necessary because pressing a toolbar button sometimes doesn't actually focus TextView if it is already focused,
             // see https://stackoverflow.com/q/58288066/3681880.
@@ -1133,9 +1133,9 @@ namespace TaskCanvas
                     return;
                 // Sets the group focus flag from window activation because a toolbar click on an
                 // already focused view does not always move focus.
-                if (GotFocus == taskCanvasDTEWindow)
+                if (gotFocus == taskCanvasDTEWindow)
                     canvasControl.IsGroupFocused = true;
-                if (LostFocus == taskCanvasDTEWindow)
+                if (lostFocus == taskCanvasDTEWindow)
                 {
                     canvasControl.IsGroupFocused = false;
                     // Clears the frame document and selection context when the canvas window loses

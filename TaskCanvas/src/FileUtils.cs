@@ -11,9 +11,9 @@ namespace TaskCanvas
     /// if the conversion fails, or if the target lies outside the base. For example, C:\r with
     /// C:\r\a\b.cs gives a\b.cs.
     /// </summary>
-    public static string GetLocalPath(string baseDirectory, string absoluePath)
+    public static string GetLocalPath(string baseDirectory, string absolutePath)
     {
-      if (baseDirectory.Length > MAX_PATH || absoluePath.Length > MAX_PATH)
+      if (baseDirectory.Length > MAX_PATH || absolutePath.Length > MAX_PATH)
       {
         return null;
       }
@@ -22,7 +22,7 @@ namespace TaskCanvas
                     relativePath,
                     baseDirectory,
                     System.IO.FileAttributes.Directory,
-                    absoluePath,
+                    absolutePath,
                     System.IO.FileAttributes.Normal))
       {
         return null;

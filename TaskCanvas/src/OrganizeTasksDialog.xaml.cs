@@ -45,10 +45,10 @@ namespace TaskCanvas
                 items.Add(new ListItem(t));
             }
 
-            listView1.ItemsSource = items;
-            listView1.SelectionChanged += OnSelectionChanged;
+            taskList.ItemsSource = items;
+            taskList.SelectionChanged += OnSelectionChanged;
 
-            dragManager = new ListViewDragManager(listView1);
+            dragManager = new ListViewDragManager(taskList);
             dragManager.OnDragDrop += OnDragDrop;
 
             UpdateButtonsStatus();
@@ -97,8 +97,8 @@ namespace TaskCanvas
             {
                 // Only removes the wrapper; the button is enabled only when an item is selected
                 // and that item is not the selected model task.
-                items.Remove(listView1.SelectedItem as ListItem);
-                listView1.Items.Refresh();
+                items.Remove(taskList.SelectedItem as ListItem);
+                taskList.Items.Refresh();
             }
             catch (Exception exc)
             {
@@ -110,7 +110,7 @@ namespace TaskCanvas
         {
             try
             {
-                ListItem item = listView1.SelectedItem as ListItem;
+                ListItem item = taskList.SelectedItem as ListItem;
 
                 RenameTaskDialog d = new RenameTaskDialog(item.Name);
                 d.Owner = this;
@@ -120,7 +120,7 @@ namespace TaskCanvas
                 if (d.ShowDialog() == true)
                 {
                     item.Name = d.GetName();
-                    listView1.Items.Refresh();
+                    taskList.Items.Refresh();
                 }
             }
             catch (Exception exc)
@@ -131,7 +131,7 @@ namespace TaskCanvas
 
         private void UpdateButtonsStatus()
         {
-            ListItem item = listView1.SelectedItem as ListItem;
+            ListItem item = taskList.SelectedItem as ListItem;
             renameButton.IsEnabled = item != null;
             // Tasks compare by reference, so only the very task passed in as selected is protected
             // from deletion.
@@ -145,7 +145,7 @@ namespace TaskCanvas
             ListItem movedItem = items[sourceIndex];
             items.RemoveAt(sourceIndex);
             items.Insert(targetIndex, movedItem);
-            listView1.Items.Refresh();
+            taskList.Items.Refresh();
         }
 
         private class ListItem

@@ -150,20 +150,20 @@ namespace TaskCanvas
 
     private void Initialize(string codeFile, bool useProjection)
     {
-      var doa = vs.GetDocumentOpeningService();
+      var documentOpeningService = vs.GetDocumentOpeningService();
       var rdt = vs.GetRDT();
 
       // From VSPackage SDK sample CodeMapCS:
       //
       // Try and find a text buffer that matches the code file.
-      textLines = doa.FindAndLockDocument(rdt, codeFile, out docLockCookie) as IVsTextLines;
+      textLines = documentOpeningService.FindAndLockDocument(rdt, codeFile, out docLockCookie) as IVsTextLines;
       // No buffer is open for this file, so a new one is created and locked, with content types
       // taken from the registry map.
       if (textLines == null)
       {
         // Create a lock on the code file, required for the file manipulation APIs.    
-        var map = doa.CreateRegistryBasedExtensionMap("Diff\\SupportedContentTypes");
-        textLines = doa.CreateLockAndLoadBuffer(rdt, vs.GetEditorAdaptersFactoryService(), vs.GetOleServiceProvider(), map, codeFile, false, out docLockCookie);
+        var map = documentOpeningService.CreateRegistryBasedExtensionMap("Diff\\SupportedContentTypes");
+        textLines = documentOpeningService.CreateLockAndLoadBuffer(rdt, vs.GetEditorAdaptersFactoryService(), vs.GetOleServiceProvider(), map, codeFile, false, out docLockCookie);
       }
 
       // If both attempts fail, loaded stays false and every view field stays null.
@@ -255,9 +255,9 @@ namespace TaskCanvas
 
     private static void DisableSplitterAndDiff(IVsCodeWindow codeWindow)
     {
-      var IVsCodeWindowWithoutBars = (IVsCodeWindowEx)codeWindow;
+      var codeWindowEx = (IVsCodeWindowEx)codeWindow;
       var pInitView = new INITVIEW[1];
-      IVsCodeWindowWithoutBars.Initialize((uint)(_codewindowbehaviorflags.CWB_DISABLEDROPDOWNBAR | _codewindowbehaviorflags.CWB_DISABLESPLITTER) | (uint)_codewindowbehaviorflags2.CWB_DISABLEDIFF, 0, "", "", 0, pInitView);
+      codeWindowEx.Initialize((uint)(_codewindowbehaviorflags.CWB_DISABLEDROPDOWNBAR | _codewindowbehaviorflags.CWB_DISABLESPLITTER) | (uint)_codewindowbehaviorflags2.CWB_DISABLEDIFF, 0, "", "", 0, pInitView);
     }
 
     private void UnlockDocumentView()

@@ -34,10 +34,10 @@ namespace TaskCanvas
             SyntaxTree syntaxTree = document.GetSyntaxRootAsync().Result.SyntaxTree;
             SyntaxNode root = syntaxTree.GetRoot();
             SyntaxToken token = root.FindToken((int)p);
-            var methodName = token.Parent.AncestorsAndSelf();
+            var ancestors = token.Parent.AncestorsAndSelf();
             // The nearest node of type T at or above the token is taken; a symbol that is not a
             // method becomes null through the as cast before ToCodeBlock.
-            T element = methodName.OfType<T>().FirstOrDefault();
+            T element = ancestors.OfType<T>().FirstOrDefault();
             if (element != null)
                 return ToCodeBlock(document.GetSemanticModelAsync().Result.GetSymbolInfo(element).Symbol as IMethodSymbol);
 

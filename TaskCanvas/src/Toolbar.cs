@@ -59,9 +59,9 @@ namespace TaskCanvas
             addImage.MouseUp += OnAddClick;
             Children.Add(addImage);
 
-            CrispImage openImage = CreateImage(KnownMonikers.BuildQueue, "Organize tasks");
-            openImage.MouseUp += OnOrganizeClick;
-            Children.Add(openImage);
+            CrispImage organizeImage = CreateImage(KnownMonikers.BuildQueue, "Organize tasks");
+            organizeImage.MouseUp += OnOrganizeClick;
+            Children.Add(organizeImage);
 
             CrispImage exportImage = CreateImage(KnownMonikers.ShelvePendingChanges, "Export task");
             exportImage.MouseUp += OnExportClick;

@@ -372,12 +372,12 @@ namespace TaskCanvas
                     return res;
                 }
                 IVsWindowFrame[] oneFrame = new IVsWindowFrame[1];
-                bool DocFound = true;
-                while (DocFound)
+                bool docFound = true;
+                while (docFound)
                 {
                     uint fetched;
-                    DocFound = vsEnumWindowFrames.Next(1, oneFrame, out fetched) == VSConstants.S_OK && fetched == 1;
-                    if (DocFound && oneFrame[0] != null)
+                    docFound = vsEnumWindowFrames.Next(1, oneFrame, out fetched) == VSConstants.S_OK && fetched == 1;
+                    if (docFound && oneFrame[0] != null)
                     {
                         res.Add(oneFrame[0]);
                     }
